@@ -161,10 +161,8 @@ namespace Abacus.SetupBootstrapper
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Method = "GET";
-                WebResponse asyncResponse = await request.GetResponseAsync()
-                  .ConfigureAwait(true);
-
-                using (HttpWebResponse response = (HttpWebResponse)asyncResponse)
+                using (HttpWebResponse response = (HttpWebResponse)await request.GetResponseAsync()
+                  .ConfigureAwait(true))
                 {
                     FileSize = (int)response.ContentLength;
 
@@ -174,7 +172,7 @@ namespace Abacus.SetupBootstrapper
 
                         while (true)
                         {
-                            int bytesRead = await responseStream.ReadAsync(buffer, 0, 16384)
+                            int bytesRead = await responseStream.ReadAsync(buffer, 0, buffer.Length)
                               .ConfigureAwait(true);
                             if (bytesRead == 0)
                                 break;
