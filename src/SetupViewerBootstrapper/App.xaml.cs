@@ -57,7 +57,7 @@ namespace Abacus.SetupViewerBootstrapper
             {
                 string userArgs;
 
-                if ((e.Args.Length >= 1))
+                if (e.Args.Length >= 1)
                 {
                     string arg1 = e.Args[0].ToUpperInvariant();
 
